@@ -1,0 +1,6 @@
+public enum GameModes
+{
+    Rating,
+    NotRating,
+    VsBots
+}

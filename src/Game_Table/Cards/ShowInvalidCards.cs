@@ -1,0 +1,150 @@
+using System.Collections;
+using Game_Table.Player;
+using UnityEngine;
+using UnityEngine.UI;
+using Image = UnityEngine.UI.Image;
+
+namespace Game_Table.Cards 
+{
+    /// <summary>
+    /// Blinks the two reported incorrect cards red, then restores their original colors.
+    /// </summary>
+    public class ShowInvalidCards : MonoBehaviour
+    {
+        private static readonly Color CorrectColor = Color.white;
+        private static readonly Color IncorrectColor = new Color(1.0f, 0.25f, 0.25f, 1.0f);
+        private const int BlinkCount = 4;
+        private const float FadeDuration = 0.18f;
+        private const float HoldDuration = 0.05f;
+
+        public bool AnimatorIncorrect { get; set; }
+
+        public Animator Animator { get; set; }
+
+        private Coroutine _blinkCoroutine;
+
+        /// <summary>
+        /// The animation runs only when both cards are present; a single incorrect card is ignored.
+        /// </summary>
+        private void StartAnimation(GameObject firstIncorrectCard, GameObject secondIncorrectCard)
+        {
+            if (!firstIncorrectCard || !secondIncorrectCard)
+            {
+                return;
+            }
+
+            // Restarting stops the previous blink, which leaves its colors wherever that blink had
+            // reached.
+            if (_blinkCoroutine != null)
+            {
+                StopCoroutine(_blinkCoroutine);
+            }
+
+            _blinkCoroutine = StartCoroutine(BlinkIncorrectCards(firstIncorrectCard, secondIncorrectCard));
+        }
+
+        private void OnEnable()
+        {
+            FlipCard.OnFlipEnded += StartAnimation;
+        }
+
+        private void OnDisable()
+        {
+            FlipCard.OnFlipEnded -= StartAnimation;
+
+            if (_blinkCoroutine != null)
+            {
+                StopCoroutine(_blinkCoroutine);
+                _blinkCoroutine = null;
+            }
+        }
+
+        private IEnumerator BlinkIncorrectCards(GameObject firstIncorrectCard, GameObject secondIncorrectCard)
+        {
+            var firstImage = FindCardImage(firstIncorrectCard);
+            var secondImage = FindCardImage(secondIncorrectCard);
+
+            if (!firstImage || !secondImage)
+            {
+                yield break;
+            }
+
+            // The colors are captured at the start; if a blink was interrupted, these can already
+            // be tinted.
+            var firstOriginal = firstImage.color;
+            var secondOriginal = secondImage.color;
+
+            for (var i = 0; i < BlinkCount; i++)
+            {
+                yield return FadeGraphicColors(firstImage, firstOriginal, secondImage, secondOriginal, IncorrectColor, FadeDuration);
+                yield return new WaitForSeconds(HoldDuration);
+                // The second image also fades back to firstOriginal during the loop, and only
+                // SetColor afterwards restores its own original color.
+                yield return FadeGraphicColors(firstImage, IncorrectColor, secondImage, IncorrectColor, firstOriginal, FadeDuration);
+                yield return new WaitForSeconds(HoldDuration);
+            }
+
+            SetColor(firstImage, firstOriginal);
+            SetColor(secondImage, secondOriginal);
+            _blinkCoroutine = null;
+        }
+
+        private static IEnumerator FadeGraphicColors(Graphic firstGraphic, Color firstFrom, Graphic secondGraphic, Color secondFrom, Color to, float duration)
+        {
+            if (!firstGraphic || !secondGraphic)
+            {
+                yield break;
+            }
+
+            var elapsed = 0f;
+
+            while (elapsed < duration)
+            {
+                var t = elapsed / duration;
+                firstGraphic.color = Color.Lerp(firstFrom, to, t);
+                secondGraphic.color = Color.Lerp(secondFrom, to, t);
+                elapsed += Time.deltaTime;
+                yield return null;
+            }
+
+            firstGraphic.color = to;
+            secondGraphic.color = to;
+        }
+
+        /// <summary>
+        /// Lookup order is CardView.cardImage, then an Image on the object itself, then the first
+        /// Image in its children, including inactive ones.
+        /// </summary>
+        private static Image FindCardImage(GameObject cardObject)
+        {
+            if (!cardObject)
+            {
+                return null;
+            }
+
+            var cardView = cardObject.GetComponent<CardView>();
+            if (cardView && cardView.cardImage)
+            {
+                return cardView.cardImage;
+            }
+
+            var image = cardObject.GetComponent<Image>();
+            if (image)
+            {
+                return image;
+            }
+
+            return cardObject.GetComponentInChildren<Image>(true);
+        }
+
+        private static void SetColor(Graphic graphic, Color color)
+        {
+            if (!graphic)
+            {
+                return;
+            }
+
+            graphic.color = color;
+        }
+    }
+}

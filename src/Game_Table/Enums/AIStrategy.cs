@@ -1,0 +1,8 @@
+namespace Game_Table.Enums
+{
+    public enum AIStrategy
+    {
+        Easy,
+        Hard
+    }
+}
