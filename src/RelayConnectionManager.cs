@@ -23,7 +23,7 @@ public class RelayConnectionManager : MonoBehaviour
         // `GameObject.Find` returns only active objects, so this marker must be active when
         // `Start` runs.
         _nonExistentCode = GameObject.Find("Non existent code");
-        if (GameModeConfig.Mode == GameMode.Local)
+        if (GameModeConfig.Mode == GameMode.Bots)
             return;
 
         try

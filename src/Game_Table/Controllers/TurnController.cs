@@ -36,7 +36,7 @@ namespace Game_Table.Controllers
 
         private const float TurnDuration = 60f;
 
-        private static bool IsNetworkGame => GameModeConfig.Mode != NetworkGameMode.SinglePlayer;
+        private static bool IsNetworkGame => GameModeConfig.Mode != GameMode.Bots;
 
         private void Awake()
         {

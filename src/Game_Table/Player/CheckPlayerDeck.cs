@@ -35,10 +35,10 @@ namespace Game_Table.Player
             string.Equals(gameObject.name, PrimaryPlayerDeckObjectName, StringComparison.Ordinal);
 
         /// <summary>
-        /// Anything other than Solo counts as a network game, so every non-solo mode routes turn
+        /// Anything other than Bots counts as a network game, so every online mode routes turn
         /// results through the server RPCs instead of TurnController.
         /// </summary>
-        private static bool IsNetworkGame => GameModeConfig.Mode != GameMode.Solo;
+        private static bool IsNetworkGame => GameModeConfig.Mode != GameMode.Bots;
 
         private void Awake()
         {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Game_Table.Cards;
 using Game_Table.Cards.Shtukovins;
-using Game_Table.Components;
 using Game_Table.Controllers;
 using Game_Table.Deck;
 using Game_Table.Enums;
@@ -73,7 +72,7 @@ namespace Game_Table.Player
         /// </summary>
         private bool IsPrimaryPlayerDeckObject =>
             string.Equals(gameObject.name, PrimaryPlayerDeckObjectName, System.StringComparison.Ordinal);
-        private static bool IsNetworkGame => GameModeConfig.Mode != GameMode.VsBot;
+        private static bool IsNetworkGame => GameModeConfig.Mode != GameMode.Bots;
 
         private void Awake()
         {

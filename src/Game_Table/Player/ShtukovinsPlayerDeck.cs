@@ -38,7 +38,7 @@ namespace Game_Table.Player
         private bool IsPrimaryPlayerDeckObject =>
             string.Equals(gameObject.name, PrimaryPlayerDeckObjectName, System.StringComparison.Ordinal);
 
-        private static bool IsNetworkGame => GameModeConfig.Mode != GameMode.Offline;
+        private static bool IsNetworkGame => GameModeConfig.Mode != GameMode.Bots;
 
         private void Awake()
         {
