@@ -103,7 +103,7 @@ namespace Game_Table.Cards.Shtukovins
 
         private void OnMouseDown()
         {
-            if (_isAnimatingUse || !_interactionEnabled)
+            if (_isAnimatingUse || !_interactionEnabled && !_isFocusedForUse)
                 return;
 
             OnCardClicked?.Invoke(this);

@@ -8,5 +8,19 @@ namespace Game_Table.Cards.Shtukovins
     [RequireComponent(typeof(BoxCollider2D))]
     public class ShtukovinsDeckChildClickHandler : MonoBehaviour
     {
+        private ShtukovinsDeck _parentDeck;
+
+        private void Start()
+        {
+            _parentDeck = GetComponentInParent<ShtukovinsDeck>();
+        }
+
+        /// <summary>
+        /// Forwards a click on any pile child to the parent deck's shared click event.
+        /// </summary>
+        private void OnMouseDown()
+        {
+            _parentDeck?.TriggerClick();
+        }
     }
 }

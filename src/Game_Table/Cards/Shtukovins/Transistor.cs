@@ -1,9 +1,13 @@
+using System.Threading.Tasks;
+using Game_Table.Controllers;
 using Game_Table.Player;
+using UnityEngine;
 
 namespace Game_Table.Cards.Shtukovins
 {
     /// <summary>
-    /// Auto-used gadget; after its animation the player discards one hand card of their choice.
+    /// Auto-used gadget; after its animation the player discards one hand card of their choice,
+    /// and only then does the turn pass.
     /// </summary>
     public class Transistor : IShtukovina
     {
@@ -17,8 +21,28 @@ namespace Game_Table.Cards.Shtukovins
         {
         }
 
-        public static void StartAfterAutoUse(PlayerDeck playerDeck)
+        /// <summary>
+        /// async void, started from the auto-use animation; exceptions are only logged. With an empty
+        /// hand the wait completes at once and the turn passes.
+        /// </summary>
+        public static async void StartAfterAutoUse(PlayerDeck playerDeck)
         {
+            try
+            {
+                // The click on a hand card completes the wait through
+                // PlayerDeck.TryHandlePendingDiscardSelection, which discards the card.
+                await playerDeck.WaitForDiscardSelectionAsync();
+                playerDeck.GetComponent<CheckPlayerDeck>()?.SetDiscardedActive(true);
+                TurnController.Instance?.NextTurn();
+            }
+            catch (TaskCanceledException)
+            {
+                // The deck was disabled while waiting; the turn is no longer this player's to pass.
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogError(e);
+            }
         }
     }
 }
