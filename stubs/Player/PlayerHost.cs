@@ -156,7 +156,7 @@ namespace Player
             return tokens;
         }
 
-        /// <summary>An object by its number in the last `show`, its path from the root, or its name.</summary>
+        /// <summary>An object by its number in the last `show`, its path (from the root, or its last parts), or its name.</summary>
         public static GameObject Resolve(string spec)
         {
             spec = spec.Trim().Trim('"');
@@ -164,6 +164,7 @@ namespace Player
                 return _numbered[number - 1];
             var all = Engine.SceneObjects(true).ToList();
             var found = all.FirstOrDefault(g => PathOf(g) == spec.TrimStart('/'))
+                        ?? (spec.Contains('/') ? all.FirstOrDefault(g => ("/" + PathOf(g)).EndsWith("/" + spec)) : null)
                         ?? all.FirstOrDefault(g => g.name == spec && g.activeInHierarchy)
                         ?? all.FirstOrDefault(g => g.name == spec);
             return found ?? throw new ArgumentException($"no object '{spec}'");
@@ -276,7 +277,9 @@ namespace Player
                 ? Engine.SceneRoots.Select(r => r.gameObject).ToList()
                 : new List<GameObject> { Resolve(spec) };
             _numbered = Engine.SceneObjects(true).ToList();
-            output.AppendLine($"scene {SceneManager.GetActiveScene().name}");
+            var mixer = Scenes.Mixer ? string.Join(", ", Scenes.Mixer.Values.Select(v => $"{v.Key} {v.Value:0.##} dB")) : "";
+            output.AppendLine($"scene {SceneManager.GetActiveScene().name}, screen {Screen.width}x{Screen.height}" +
+                              (mixer.Length > 0 ? $", mixer {mixer}" : ""));
             foreach (var root in roots) ShowTree(root, 0, all || spec.Length > 0 && root.activeInHierarchy == false, output);
         }
 
