@@ -1,8 +1,14 @@
 using System.Linq;
+using DB.Login;
+using DB.SendGameData;
+using Game_Table.Player;
 using Unity.Netcode;
+using UnityEngine;
 
 /// <summary>
-/// One player's state in an online room, on the player object beside PlayerDeckNetworkBridge.
+/// One player's state in an online room, on the player object beside PlayerDeckNetworkBridge. The
+/// server decides every change; the hand travels as event ids and becomes Cards through
+/// CardCatalog.
 /// </summary>
 public class NetworkPlayerState : NetworkBehaviour
 {
@@ -10,40 +16,312 @@ public class NetworkPlayerState : NetworkBehaviour
     public NetworkVariable<int> UserId = new();
     public NetworkVariable<bool> IsLobbyReady = new();
     public NetworkVariable<int> FinishingPlace = new();
+    public NetworkVariable<int> ActiveCpuCount = new();
+    public NetworkVariable<bool> HasInductorCoil = new();
+    public NetworkVariable<bool> HasTeslaCoil = new();
+    public NetworkList<int> Hand = new();
 
-    public bool IsCurrentTurn => NetworkGameState.Instance != null &&
-                                 NetworkGameState.Instance.CurrentTurnSeat.Value == SeatIndex.Value;
+    private static NetworkGameState Game => NetworkGameState.Instance;
+
+    public bool IsCurrentTurn => Game != null && Game.IsMatchStarted && SeatIndex.Value >= 0 &&
+                                 FinishingPlace.Value == 0 && Game.CurrentTurnSeat.Value == SeatIndex.Value;
+
+    private static PlayerDeck LocalPlayerDeck => GameObject.Find("PlayerDeck")?.GetComponent<PlayerDeck>();
 
     public static NetworkPlayerState FindLocalOwnedState()
     {
-        return FindObjectsByType<NetworkPlayerState>(UnityEngine.FindObjectsSortMode.None)
+        return FindObjectsByType<NetworkPlayerState>(FindObjectsSortMode.None)
             .FirstOrDefault(playerState => playerState.IsOwner);
     }
 
-    [ServerRpc]
-    public void SetLobbyReadyServerRpc() { }
+    public override void OnNetworkSpawn()
+    {
+        SeatIndex.OnValueChanged += (_, _) =>
+        {
+            NetworkGameState.RequestTableRefresh();
+            SyncHandView();
+        };
+        IsLobbyReady.OnValueChanged += (_, _) => NetworkGameState.RequestTableRefresh();
+        FinishingPlace.OnValueChanged += (_, place) => HandlePlaceTaken(place);
+        Hand.OnListChanged += _ => SyncHandView();
+
+        if (IsServer && Game != null)
+        {
+            Game.Seat(this);
+        }
+
+        if (IsOwner)
+        {
+            SetUserIdServerRpc(LoginController.User?.Id ?? 0);
+        }
+
+        NetworkGameState.RequestTableRefresh();
+        SyncHandView();
+    }
+
+    public override void OnNetworkDespawn()
+    {
+        NetworkGameState.RequestTableRefresh();
+    }
+
+    /// <summary>A player's game ends when they get their place.</summary>
+    private void HandlePlaceTaken(int place)
+    {
+        if (!IsOwner || place <= 0)
+        {
+            return;
+        }
+
+        PlayerDeck.PlayerPlace = place;
+        GameController.IsGameEnded = true;
+    }
+
+    private void SyncHandView()
+    {
+        var cards = CardCatalog.CreateMany(Hand);
+        if (IsOwner)
+        {
+            var playerDeck = LocalPlayerDeck;
+            if (playerDeck != null)
+            {
+                playerDeck.SyncHandFromNetwork(cards);
+            }
+
+            return;
+        }
+
+        var enemyView = EnemyView();
+        if (enemyView != null)
+        {
+            enemyView.SyncHand(cards);
+        }
+    }
+
+    /// <summary>This player's hand on the local screen: seats counted on from the local player's.</summary>
+    private RemoteEnemyHandView EnemyView()
+    {
+        var local = FindLocalOwnedState();
+        var count = Game != null ? Game.ConnectedPlayerCount : 0;
+        var tableView = FindFirstObjectByType<MultiplayerTableView>();
+        if (local == null || tableView == null || local.SeatIndex.Value < 0 || SeatIndex.Value < 0 || count <= 1)
+        {
+            return null;
+        }
+
+        return tableView.GetEnemyViewForRelativeSeat((SeatIndex.Value - local.SeatIndex.Value - 1 + count) % count);
+    }
 
     [ServerRpc]
-    public void RequestTakeCardServerRpc() { }
+    private void SetUserIdServerRpc(int userId)
+    {
+        UserId.Value = userId;
+    }
 
     [ServerRpc]
-    public void RequestAdvanceTurnServerRpc() { }
+    public void SetLobbyReadyServerRpc()
+    {
+        if (Game.IsMatchStarted || SeatIndex.Value < 0)
+        {
+            return;
+        }
+
+        IsLobbyReady.Value = true;
+        Game.TryStartMatch();
+    }
+
+    /// <summary>Deals a card while the hand is below its limit, as PlayerDeck.CanAdd reckons it, then passes the turn.</summary>
+    [ServerRpc]
+    public void RequestTakeCardServerRpc()
+    {
+        if (!IsCurrentTurn || Hand.Count >= 5 + Mathf.Min(ActiveCpuCount.Value, 2))
+        {
+            return;
+        }
+
+        if (Game.Deal(this))
+        {
+            Game.AdvanceTurn();
+        }
+    }
 
     [ServerRpc]
-    public void NotifyDeckCheckAnimationServerRpc() { }
+    public void RequestAdvanceTurnServerRpc()
+    {
+        if (IsCurrentTurn)
+        {
+            Game.AdvanceTurn();
+        }
+    }
 
     [ServerRpc]
-    public void RequestSuccessfulDeckCheckServerRpc() { }
+    public void NotifyDeckCheckAnimationServerRpc()
+    {
+        PlayDeckCheckClientRpc();
+    }
+
+    [ClientRpc]
+    private void PlayDeckCheckClientRpc()
+    {
+        if (!IsOwner)
+        {
+            EnemyView()?.AnimateDeckCheck();
+        }
+    }
+
+    /// <summary>
+    /// The turn passes after the check's effects: with a Tesla coil in use every opponent discards
+    /// all cards; else, with an inductor coil, each picks one card to discard.
+    /// </summary>
+    [ServerRpc]
+    public void RequestSuccessfulDeckCheckServerRpc()
+    {
+        if (!IsCurrentTurn)
+        {
+            return;
+        }
+
+        if (HasTeslaCoil.Value)
+        {
+            foreach (var opponent in Game.Opponents(this))
+            {
+                opponent.HandDiscardedClientRpc(false);
+                Game.Discard(opponent.Hand);
+                opponent.Hand.Clear();
+            }
+        }
+        else if (HasInductorCoil.Value)
+        {
+            Game.BeginPicks(this);
+            return;
+        }
+
+        Game.AdvanceTurn();
+    }
+
+    /// <summary>The hand goes to the discards, one new card is dealt, and the turn passes.</summary>
+    [ServerRpc]
+    public void RequestFailedDeckCheckServerRpc()
+    {
+        if (!IsCurrentTurn)
+        {
+            return;
+        }
+
+        HandDiscardedClientRpc(true);
+        Game.Discard(Hand);
+        Hand.Clear();
+        Game.Deal(this);
+        Game.AdvanceTurn();
+    }
 
     [ServerRpc]
-    public void RequestFailedDeckCheckServerRpc() { }
+    public void RequestPlayerVictoryServerRpc()
+    {
+        if (!IsCurrentTurn)
+        {
+            return;
+        }
+
+        Game.AssignPlace(this);
+        Game.AdvanceTurn();
+    }
 
     [ServerRpc]
-    public void RequestPlayerVictoryServerRpc() { }
+    public void UpdateActiveCpuCountServerRpc(int cpuCount)
+    {
+        ActiveCpuCount.Value = cpuCount;
+    }
 
     [ServerRpc]
-    public void UpdateActiveCpuCountServerRpc(int cpuCount) { }
+    public void UpdatePersistentShtukovinsServerRpc(bool hasInductorCoil, bool hasTeslaCoil)
+    {
+        HasInductorCoil.Value = hasInductorCoil;
+        HasTeslaCoil.Value = hasTeslaCoil;
+    }
+
+    /// <summary>
+    /// The owner plays the discard as offline, dropping its gadgets after a failed check; the others
+    /// see this player's cards fly to the discard pile.
+    /// </summary>
+    [ClientRpc]
+    private void HandDiscardedClientRpc(bool failedCheck)
+    {
+        var playerDeck = LocalPlayerDeck;
+        var checkPlayerDeck = playerDeck != null ? playerDeck.GetComponent<CheckPlayerDeck>() : null;
+        if (checkPlayerDeck == null)
+        {
+            return;
+        }
+
+        checkPlayerDeck.SetDiscardedActive(true);
+        if (!IsOwner)
+        {
+            EnemyView()?.AnimateDiscardAllCardsTo(checkPlayerDeck.GetDiscardedPosition());
+        }
+        else if (failedCheck)
+        {
+            checkPlayerDeck.PlayDiscardAnimationOnly();
+            playerDeck.GetComponent<ShtukovinsPlayerDeck>()?.DiscardForFailedCheck();
+        }
+        else
+        {
+            playerDeck.AnimateDiscardAllCardsTo(checkPlayerDeck.GetDiscardedPosition());
+        }
+    }
+
+    /// <summary>The owner picks one hand card with a click; it flies to the discard pile and the server discards it.</summary>
+    [ClientRpc]
+    public void ChooseDiscardClientRpc(ClientRpcParams clientRpcParams = default)
+    {
+        BeginDiscardSelection(DiscardPickedCardServerRpc);
+    }
+
+    /// <summary>The player's next click on a hand card discards it, on the server too.</summary>
+    public void BeginDiscardSelection(System.Action<int> sendToServer)
+    {
+        var playerDeck = LocalPlayerDeck;
+        if (playerDeck == null)
+        {
+            return;
+        }
+
+        playerDeck.BeginNetworkDiscardSelection(cardObject =>
+        {
+            var cardId = playerDeck.GetCardId(cardObject);
+            if (cardId == null)
+            {
+                return;
+            }
+
+            playerDeck.AnimateDiscardCardTo(cardObject, playerDeck.GetComponent<CheckPlayerDeck>().GetDiscardedPosition());
+            sendToServer(cardId.Value);
+        });
+    }
 
     [ServerRpc]
-    public void UpdatePersistentShtukovinsServerRpc(bool hasInductorCoil, bool hasTeslaCoil) { }
+    private void DiscardPickedCardServerRpc(int cardId)
+    {
+        if (Hand.Remove(cardId))
+        {
+            Game.Discard(new[] { cardId });
+            Game.PickDone(this);
+        }
+    }
+
+    /// <summary>The Transistor's pick is discarded on the server, which then passes the turn.</summary>
+    [ServerRpc]
+    public void DiscardForTransistorServerRpc(int cardId)
+    {
+        if (!IsCurrentTurn)
+        {
+            return;
+        }
+
+        if (Hand.Remove(cardId))
+        {
+            Game.Discard(new[] { cardId });
+        }
+
+        Game.AdvanceTurn();
+    }
 }

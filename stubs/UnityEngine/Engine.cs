@@ -353,13 +353,23 @@ namespace UnityEngine
                 foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (field.IsInitOnly || typeof(Delegate).IsAssignableFrom(field.FieldType)) continue;
-                    if (!engineType && (field.IsDefined(typeof(NonSerializedAttribute)) || !(field.IsPublic || field.IsDefined(typeof(SerializeField))))) continue;
+                    if (!engineType && (field.IsDefined(typeof(NonSerializedAttribute)) || !(field.IsPublic || field.IsDefined(typeof(SerializeField))) ||
+                                        !IsSerializable(field.FieldType))) continue;
                     field.SetValue(to, Remap(field.GetValue(from), map));
                 }
             }
 
             if (from is Behaviour b && to is Behaviour c) c.SetEnabledSilently(b.enabled);
         }
+
+        /// <summary>
+        /// What Unity serializes in a script: values, Unity objects, events, arrays and lists, and
+        /// [Serializable] classes; a field of another class keeps the clone's own instance.
+        /// </summary>
+        private static bool IsSerializable(Type type) =>
+            type.IsValueType || type == typeof(string) || typeof(Object).IsAssignableFrom(type) ||
+            typeof(UnityEventBase).IsAssignableFrom(type) || type.IsArray || type.IsSerializable ||
+            type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
 
         private static object Remap(object value, Dictionary<Object, Object> map)
         {

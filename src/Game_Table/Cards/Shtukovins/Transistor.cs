@@ -29,6 +29,25 @@ namespace Game_Table.Cards.Shtukovins
         {
             try
             {
+                // Online, the pick is discarded on the server, which then passes the turn.
+                if (GameModeConfig.Mode != GameMode.Bots)
+                {
+                    var localState = NetworkPlayerState.FindLocalOwnedState();
+                    if (localState == null)
+                    {
+                        return;
+                    }
+
+                    if (playerDeck.CheckNonNull <= 0)
+                    {
+                        localState.RequestAdvanceTurnServerRpc();
+                        return;
+                    }
+
+                    localState.BeginDiscardSelection(localState.DiscardForTransistorServerRpc);
+                    return;
+                }
+
                 // The click on a hand card completes the wait through
                 // PlayerDeck.TryHandlePendingDiscardSelection, which discards the card.
                 await playerDeck.WaitForDiscardSelectionAsync();
