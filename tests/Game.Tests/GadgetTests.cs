@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Game_Table.Bots;
 using Game_Table.Cards.Shtukovins;
 using Game_Table.Controllers;
@@ -22,17 +20,6 @@ namespace Game.Tests
 
         private static string[] InUse => Find("Shtukovins in Use").GetComponentsInChildren<Image>()
             .Where(slot => slot.enabled).Select(slot => slot.sprite.name).ToArray();
-
-        /// <summary>Puts a gadget of the type on top of the shuffled pile.</summary>
-        private static void PutOnTop<T>() where T : IShtukovina
-        {
-            var pile = Object.FindFirstObjectByType<ShtukovinsDeck>();
-            var cards = (List<IShtukovina>)typeof(ShtukovinsDeck)
-                .GetField("_cards", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(pile);
-            var card = cards.First(c => c is T);
-            cards.Remove(card);
-            cards.Insert(0, card);
-        }
 
         private static void DrawGadget<T>() where T : IShtukovina
         {

@@ -81,12 +81,7 @@ namespace Game.Tests
         /// <summary>Draws a gadget of the type from the pile, which passes the turn.</summary>
         private static void HostDrawsGadget<T>() where T : IShtukovina
         {
-            var pile = Object.FindFirstObjectByType<ShtukovinsDeck>();
-            var cards = (System.Collections.Generic.List<IShtukovina>)typeof(ShtukovinsDeck)
-                .GetField("_cards", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(pile);
-            var card = cards.First(c => c is T);
-            cards.Remove(card);
-            cards.Insert(0, card);
+            PutOnTop<T>();
             Run("click Shtukovina 3");
             Until(() => Game.CurrentTurnSeat.Value == 1, 5, "the turn to pass");
         }

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Game_Table.Cards;
+using Game_Table.Cards.Shtukovins;
 using Game_Table.Controllers;
 using Game_Table.Enums;
 using Game_Table.Player;
@@ -67,6 +70,17 @@ namespace Game.Tests
                 Run($"drag {Number(views[i])} {Number(views[pick])}");
                 PlayerHost.RunFor(0.5);
             }
+        }
+
+        /// <summary>Puts a gadget of the type on top of the shuffled pile.</summary>
+        protected static void PutOnTop<T>() where T : IShtukovina
+        {
+            var pile = Object.FindFirstObjectByType<ShtukovinsDeck>();
+            var cards = (List<IShtukovina>)typeof(ShtukovinsDeck)
+                .GetField("_cards", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(pile);
+            var card = cards.First(c => c is T);
+            cards.Remove(card);
+            cards.Insert(0, card);
         }
 
         /// <summary>An object's number for a command, as the player's `show` gives it.</summary>
