@@ -235,6 +235,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void APlayerLeavingTheLobbyFreesTheirSeatForTheNext()
+        {
+            var code = HostRoom();
+            using var first = Join(code, 2);
+            using var second = Join(code, 3);
+            var secondState = Guest(2);
+
+            first.Dispose();
+
+            Until(() => Game.ConnectedPlayerCount == 2 && secondState.SeatIndex.Value == 1, 10, "the seats to be renumbered");
+        }
+
+        [Fact]
         public void APlayerWhoLeavesIsSkippedAndTheHostLeavingSendsTheOthersToTheMenu()
         {
             var code = HostRoom();
