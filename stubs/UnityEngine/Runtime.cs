@@ -191,7 +191,7 @@ namespace UnityEngine
         public static string version { get; internal set; } = "1.0";
         public static bool isPlaying => true;
         public static string persistentDataPath => AppContext.BaseDirectory;
-        public static string LastOpenedUrl { get; private set; }
+        internal static string LastOpenedUrl { get; private set; }
 
         /// <summary>No browser here: the URL is printed and kept.</summary>
         public static void OpenURL(string url)

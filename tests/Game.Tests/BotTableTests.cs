@@ -18,7 +18,6 @@ namespace Game.Tests
     /// <summary>The table against the four bots, played through the console player.</summary>
     public class BotTableTests : Table
     {
-        private static BotPlayer[] Bots => Object.FindObjectsByType<BotPlayer>(FindObjectsSortMode.None);
 
         [Fact]
         public void MenuStartsTheTableAtEachDifficultyAndQuitEndsThePlayer()

@@ -1,5 +1,4 @@
 using System.Linq;
-using Game_Table.Bots;
 using Game_Table.Cards.Shtukovins;
 using Game_Table.Controllers;
 using Game_Table.Enums;
@@ -15,7 +14,6 @@ namespace Game.Tests
     /// <summary>The gadget cards on the table against the bots.</summary>
     public class GadgetTests : Table
     {
-        private static BotPlayer[] Bots => Object.FindObjectsByType<BotPlayer>(FindObjectsSortMode.None);
         private static SHCardView[] GadgetsInHand => Object.FindObjectsByType<SHCardView>(FindObjectsSortMode.None);
 
         private static string[] InUse => Find("Shtukovins in Use").GetComponentsInChildren<Image>()

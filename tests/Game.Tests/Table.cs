@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Game_Table.Bots;
 using Game_Table.Cards;
 using Game_Table.Cards.Shtukovins;
 using Game_Table.Controllers;
@@ -32,6 +33,7 @@ namespace Game.Tests
         protected static void Until(Func<bool> condition, double seconds, string what) =>
             Assert.True(PlayerHost.RunUntil(condition, seconds), "timed out waiting for " + what);
 
+        protected static BotPlayer[] Bots => Object.FindObjectsByType<BotPlayer>(FindObjectsSortMode.None);
         protected static PlayerDeck Hand => Object.FindFirstObjectByType<PlayerDeck>();
         protected static GameObject Find(string name) => PlayerHost.Resolve(name);
 
