@@ -148,11 +148,17 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TimeRunningOutDrawsForThePlayer()
+        public void TimeRunningOutDrawsForThePlayerAndSubmitsAFullHandAsReady()
         {
             StartTable();
             Time.timeScale = 40f;
             Until(() => Hand.CardCount == 2 && TurnController.GetCurrentTurn() != TurnOwner.Player, 5, "the timeout's draw");
+
+            Until(() => Hand.CardCount == 5 && IsPlayersTurn, 20, "a full hand");
+            Time.timeScale = 1f;
+            ArrangeByDragging(ascending: true);
+            Time.timeScale = 40f;
+            Until(() => Game_Table.Player.PlayerDeck.PlayerPlace == 1, 15, "the sorted hand's win");
         }
 
         [Fact]

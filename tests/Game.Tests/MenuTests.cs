@@ -54,6 +54,11 @@ namespace Game.Tests
         [Fact]
         public void LoginShowsTheAccountAndTheNextStartEntersByItself()
         {
+            // A saved id that the site refuses leaves the form able to log in, and the login saves its own id.
+            PlayerPrefs.SetString("id", "99");
+            PlayerHost.Boot();
+            PlayerHost.RunFor(0.5);
+            Assert.False(CheckLogin.IsLoggedIn);
             LogIn();
 
             Until(() => AvatarLoaded, 5, "the avatar");

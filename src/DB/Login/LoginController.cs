@@ -49,14 +49,14 @@ namespace DB.Login
             {
                 jsonData = stringData;
             }
-            var request = CreateRequest(PlayerPrefs.HasKey("id") ? apiEnterRoute : apiLoginRoute, jsonData, "POST");
+            var request = CreateRequest(stringData != null ? apiEnterRoute : apiLoginRoute, jsonData, "POST");
             yield return request.SendWebRequest();
             
             if (request.result == UnityWebRequest.Result.Success)
             {
                 User = JsonConvert.DeserializeObject<LoginResponse>(request.downloadHandler.text)!.User;
                 CheckLogin.IsLoggedIn = true;
-                if (!PlayerPrefs.HasKey("id") && User != null)
+                if (User != null)
                 {
                     PlayerPrefs.SetString("id", User.Id.ToString());
                 }

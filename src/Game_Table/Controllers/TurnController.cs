@@ -239,7 +239,7 @@ namespace Game_Table.Controllers
                 return;
             }
 
-            checkPlayerDeck.DeckReady(true);
+            checkPlayerDeck.DeckReady(false);
         }
 
         private void AutoResolvePlayerTurn(PlayerDeck playerDeck, CheckPlayerDeck checkPlayerDeck)
