@@ -6,8 +6,8 @@ using UnityEngine;
 
 /// <summary>
 /// The table's shared state in an online room, an in-scene network object. Everyone sees whether the
-/// match has started, how many players are connected and whose turn it is; the server alone keeps
-/// the draw pile and the discards, as event ids.
+/// match has started, how many players are seated (in a match, how many it started with) and whose
+/// turn it is; the server alone keeps the draw pile and the discards, as event ids.
 /// </summary>
 public class NetworkGameState : NetworkBehaviour
 {
@@ -25,6 +25,7 @@ public class NetworkGameState : NetworkBehaviour
 
     public bool IsMatchStarted => MatchStarted.Value;
     public int ConnectedPlayerCount => PlayerCount.Value;
+    public bool IsWaitingForPicks => _pendingPicks.Count > 0;
 
     /// <summary>
     /// The seated players in seat order. Objects being destroyed stay findable until the end of the
@@ -77,9 +78,8 @@ public class NetworkGameState : NetworkBehaviour
         if (!IsMatchStarted)
         {
             player.SeatIndex.Value = Players.Count(other => other != player);
+            PlayerCount.Value = Players.Count;
         }
-
-        PlayerCount.Value = Players.Count;
     }
 
     private void HandlePlayerLeft()
@@ -92,11 +92,8 @@ public class NetworkGameState : NetworkBehaviour
             {
                 players[i].SeatIndex.Value = i;
             }
-        }
 
-        PlayerCount.Value = players.Count;
-        if (!IsMatchStarted)
-        {
+            PlayerCount.Value = players.Count;
             return;
         }
 

@@ -61,6 +61,11 @@ public class NetworkPlayerState : NetworkBehaviour
 
     public override void OnNetworkDespawn()
     {
+        if (!IsOwner)
+        {
+            EnemyView()?.ReplaceHand(null);
+        }
+
         NetworkGameState.RequestTableRefresh();
     }
 
@@ -84,7 +89,9 @@ public class NetworkPlayerState : NetworkBehaviour
             var playerDeck = LocalPlayerDeck;
             if (playerDeck != null)
             {
-                playerDeck.SyncHandFromNetwork(cards);
+                // The hand keeps the order the player laid it out in; new cards go last.
+                var laidOut = playerDeck.PlayerCurrentDeck.Where(card => card != null).Select(card => card.Id).ToList();
+                playerDeck.SyncHandFromNetwork(cards.OrderBy(card => laidOut.IndexOf(card.Id) is var i and >= 0 ? i : int.MaxValue).ToList());
             }
 
             return;
@@ -133,7 +140,7 @@ public class NetworkPlayerState : NetworkBehaviour
     [ServerRpc]
     public void RequestTakeCardServerRpc()
     {
-        if (!IsCurrentTurn || Hand.Count >= 5 + Mathf.Min(ActiveCpuCount.Value, 2))
+        if (!IsCurrentTurn || Game.IsWaitingForPicks || Hand.Count >= 5 + Mathf.Min(ActiveCpuCount.Value, 2))
         {
             return;
         }
@@ -147,7 +154,7 @@ public class NetworkPlayerState : NetworkBehaviour
     [ServerRpc]
     public void RequestAdvanceTurnServerRpc()
     {
-        if (IsCurrentTurn)
+        if (IsCurrentTurn && !Game.IsWaitingForPicks)
         {
             Game.AdvanceTurn();
         }

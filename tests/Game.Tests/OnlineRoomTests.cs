@@ -127,7 +127,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void PlayersDrawInTurnAndSeeEachOthersHands()
+        public void PlayersDrawInTurnSeeEachOthersHandsAndKeepTheOrderTheyLaidOut()
         {
             using var guest = Join(HostRoom(), 2);
             StartMatch(guest);
@@ -140,6 +140,15 @@ namespace Game.Tests
 
             GuestDraws(guest);
             Until(() => EnemyCards(1) == 1, 5, "the guest's card on the host's table");
+
+            HostDraws();
+            GuestDraws(guest);
+            var views = Hand.GetOrderedSpawnedCards();
+            Run($"drag {Number(views[0])} {Number(views[1])}");
+            PlayerHost.RunFor(0.5);
+            var laidOut = Cards.Select(card => card.Id).ToList();
+            HostDraws();
+            Assert.Equal(laidOut, Cards.Take(2).Select(card => card.Id));
         }
 
         [Fact]
@@ -208,11 +217,17 @@ namespace Game.Tests
             ArrangeByDragging(ascending: true);
             Run("click Check");
             Until(() => !Hand.GetOrderedSpawnedCards().First().GetComponent<BoxCollider2D>().enabled, 2, "the check");
-            PlayerHost.RunFor(5);
-            Assert.Equal(0, Game.CurrentTurnSeat.Value);
+            Until(() => Game.IsWaitingForPicks, 8, "the guest's pick to be asked");
+            Run("click Card 5");
+            PlayerHost.RunFor(0.5);
+            Assert.Equal((3, 0), (Hand.CardCount, Game.CurrentTurnSeat.Value));
 
             guest.Send($"click {guest.Hand()[0].Number}");
             Until(() => Guest(1).Hand.Count == 3 && Game.CurrentTurnSeat.Value == 1, 10, "the guest's pick");
+            GuestDraws(guest);
+            HostDraws();
+            GuestDraws(guest);
+            Until(() => Find("Check").activeInHierarchy, 2, "Check after the next draw");
         }
 
         [Fact]
@@ -255,9 +270,20 @@ namespace Game.Tests
             using var stayer = Join(code, 3);
             StartMatch(leaver, stayer);
             HostDraws();
+            leaver.Send("click Card 5");
+            Until(() => EnemyCards(1) == 1 && Game.CurrentTurnSeat.Value == 2, 10, "the leaver's card");
+            stayer.Send("click Card 5");
+            Until(() => EnemyCards(2) == 1 && Game.CurrentTurnSeat.Value == 0, 10, "the stayer's card");
+            HostDraws();
 
             leaver.Dispose();
-            Until(() => Game.ConnectedPlayerCount == 2 && Game.CurrentTurnSeat.Value == 2, 10, "the leaver to be skipped");
+            Until(() => Game.CurrentTurnSeat.Value == 2, 10, "the leaver to be skipped");
+            stayer.Send("click Card 5");
+            Until(() => EnemyCards(2) == 2 && Game.CurrentTurnSeat.Value == 0, 10, "the stayer's next card");
+            Run("click Card 5");
+            Assert.Equal(0, EnemyCards(1));
+            Assert.True(stayer.ShowUntil("Remote Enemy 1", text => Regex.Matches(text, @"sprite:\d+-1").Count == 3, 10), "the host's hand on the stayer's table");
+            Assert.Empty(Regex.Matches(stayer.Show("Remote Enemy 2"), @"sprite:\d+-1"));
 
             Assert.True(stayer.WaitFor(text => text.Contains("Relay transport failure detected"), 10, () => Run("scene MainMenu")));
             Assert.True(stayer.ShowUntil("", text => text.Contains("scene MainMenu"), 5));

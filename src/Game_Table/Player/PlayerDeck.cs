@@ -536,6 +536,7 @@ namespace Game_Table.Player
                 PlayerCurrentDeck[currentCards.Count] = addedCard;
                 CheckNonNull = incomingCards.Count;
                 ReceivedCard(addedCard);
+                ShtukovinaEffects.ClearPlayerTakeCardRequirement();
                 RefreshSpawnedCards();
                 _resistorPlacementController?.TrimToCardCount(CheckNonNull);
                 return;
