@@ -148,7 +148,9 @@ namespace Site
                 var stored = game.DeepClone();
                 stored["id"] = games.Count + 1;
                 games.Add(stored);
-                File.WriteAllText(file, games.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+                // Written beside it and moved over it, so that a reader never sees a half-written file.
+                File.WriteAllText(file + ".tmp", games.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+                File.Move(file + ".tmp", file, true);
                 return (201, new JsonObject { ["game"] = stored.DeepClone() });
             }
         }
