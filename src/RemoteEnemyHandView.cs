@@ -22,6 +22,8 @@ public class RemoteEnemyHandView : MonoBehaviour
     [SerializeField] private Deck deck;
 
     private readonly List<Card> _currentHand = new List<Card>();
+    // Changed by every replace, clear and draw, so a draw still in flight knows it was overtaken.
+    private int _handVersion;
     private Coroutine _takeCard;
     private GameObject _enemyLogo;
     private GameObject _readyStroke;
@@ -32,6 +34,7 @@ public class RemoteEnemyHandView : MonoBehaviour
     /// </summary>
     public void ReplaceHand(IReadOnlyList<Card> cards)
     {
+        _handVersion++;
         _currentHand.Clear();
 
         for (var i = 0; i < cardSlots.Length; i++)
@@ -114,8 +117,11 @@ public class RemoteEnemyHandView : MonoBehaviour
             _takeCard = StartCoroutine(TakeCard(spawnedCard.transform, transform.position, 0.3f));
 
             // The animation object is temporary. The actual hidden card enters the hand only
-            // after the drop animation completes.
+            // after the drop animation completes, unless another sync or a discard came first.
+            var handVersion = ++_handVersion;
             await Task.Delay(300);
+            if (handVersion != _handVersion)
+                return;
             _currentHand.Add(card);
             UpdateCardVisuals();
         }
@@ -220,6 +226,7 @@ public class RemoteEnemyHandView : MonoBehaviour
     
     public void ClearVisualHandOnly()
     {
+        _handVersion++;
         _currentHand.Clear();
         UpdateCardVisuals();
         ClearTransientWrappers();
@@ -245,7 +252,7 @@ public class RemoteEnemyHandView : MonoBehaviour
             {
                 position = sourceRenderer.transform.position,
                 rotation = sourceRenderer.transform.rotation,
-                localScale = deck.GetSpriteScale(sourceRenderer.sprite)
+                localScale = deck != null ? deck.GetSpriteScale(sourceRenderer.sprite) : sourceRenderer.transform.lossyScale
             }
         };
 

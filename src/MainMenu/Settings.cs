@@ -13,11 +13,12 @@ namespace MainMenu
 
         public void SetMusicVolume()
         {
-            // Slider value is linear: 1 maps to 0 dB, 0.5 to about -6 dB, 0 to negative infinity.
+            // Slider value is linear: 1 maps to 0 dB, 0.5 to about -6 dB, and 0.0001 or less to
+            // -80 dB, the mixer's floor.
             var volume = volumeSlider.value;
 
             // Convert to decibels for audio mixer
-            audioMixer.SetFloat("Music", Mathf.Log10(volume) * 20);
+            audioMixer.SetFloat("Music", Mathf.Log10(Mathf.Max(volume, 0.0001f)) * 20);
             // Save the linear slider value
             PlayerPrefs.SetFloat("MusicVolume", volume);
         }

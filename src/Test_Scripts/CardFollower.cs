@@ -12,7 +12,7 @@ namespace Test_Scripts
             var direction = (card.position - this.transform.position).normalized;
                 
             // Step is speed units every frame, so pace follows frame rate.
-            this.transform.Translate(direction * speed);
+            this.transform.Translate(direction * speed, Space.World);
         }
     }
 }

@@ -95,6 +95,13 @@ namespace Game.Tests
 
             Run($"click {magnifier}");
             Until(() => views[0].transform.localScale.x < 1.1f && !Find("Showing info").activeInHierarchy, 2, "the way back");
+
+            // A second click while the card is still zooming in takes it back.
+            Run($"click {magnifier}");
+            PlayerHost.RunFor(0.1);
+            Run($"click {magnifier}");
+            Until(() => views[0].transform.localScale.x < 1.1f && !Find("Showing info").activeInHierarchy &&
+                        views[0].transform.Find("Event Name").gameObject.activeSelf, 2, "the way back mid-zoom, face up");
         }
 
         [Fact]
@@ -123,11 +130,15 @@ namespace Game.Tests
             var firstWrong = Hand.GetOrderedSpawnedCards()[0].GetComponent<Image>();
 
             Run("click Check");
+            PlayerHost.RunFor(0.5);
+            Run("click Check");
 
             Until(() => firstWrong.color != Color.white, 5, "the red blink");
             Until(() => TurnController.GetCurrentTurn() == TurnOwner.Enemy1, 8, "the discard");
+            // The second press started no second check, which would discard the new card too.
+            PlayerHost.RunFor(1);
             Assert.Equal(1, Hand.CardCount);
-            Assert.Subset(DiscardedController.DiscardedCards.ToHashSet(), hand.ToHashSet());
+            Assert.Equal(hand.ToHashSet(), DiscardedController.DiscardedCards.ToHashSet());
             Assert.True(Find("Discarded").activeInHierarchy);
         }
 

@@ -60,6 +60,9 @@ namespace Game.Tests
         public void ThePileRefusesADrawWithBothSlotsTaken()
         {
             StartTable();
+            // The Resistor, drawn while the Transistor is still being used, keeps the slot that the Transistor freed.
+            PutOnTop<Transistor>();
+            Run("click Shtukovina 3");
             DrawGadget<Resistor>();
             DrawGadget<InductorCoil>();
 

@@ -164,6 +164,7 @@ namespace Game.Tests
 
             ArrangeByDragging(ascending: false);
             Run("click Check");
+            Until(() => Hand.GetOrderedSpawnedCards().Any(card => card.transform.Find("Event Date").gameObject.activeSelf), 5, "the cards to flip");
             Until(() => Hand.transform.position.y > 500, 8, "the discard animation");
             Until(() => Hand.CardCount == 1 && Game.CurrentTurnSeat.Value == 1, 5, "the new card");
             Assert.True(guest.ShowUntil("Remote Enemy 1", text => Regex.Matches(text, @"sprite:\d+-1").Count == 1, 10));

@@ -32,7 +32,7 @@ namespace DB.Login
         {
             if (PlayerPrefs.HasKey("id"))
             {
-                StartCoroutine(DBConnect("{\"id\": " + PlayerPrefs.GetString("id") + "}"));
+                StartCoroutine(DBConnect(JsonConvert.SerializeObject(new { id = int.Parse(PlayerPrefs.GetString("id")) })));
             }
         }
         
@@ -49,7 +49,7 @@ namespace DB.Login
             {
                 jsonData = stringData;
             }
-            var request = CreateRequest(stringData != null ? apiEnterRoute : apiLoginRoute, jsonData, "POST");
+            using var request = CreateRequest(stringData != null ? apiEnterRoute : apiLoginRoute, jsonData, "POST");
             yield return request.SendWebRequest();
             
             if (request.result == UnityWebRequest.Result.Success)
@@ -62,7 +62,7 @@ namespace DB.Login
                 }
                 if (User?.Avatar == null) yield break;
                 var url = storageRoute + User.Avatar;
-                var loadUserAvatar = UnityWebRequestTexture.GetTexture(url);
+                using var loadUserAvatar = UnityWebRequestTexture.GetTexture(url);
 
                 yield return loadUserAvatar.SendWebRequest();
 

@@ -141,7 +141,7 @@ namespace DB.SendGameData
             
             var jsonData = JsonConvert.SerializeObject(game);
 
-            var request = new UnityWebRequest(apiGameRoute, "POST");
+            using var request = new UnityWebRequest(apiGameRoute, "POST");
             var bodyRaw = Encoding.UTF8.GetBytes(jsonData);
             request.uploadHandler = new UploadHandlerRaw(bodyRaw);
             request.downloadHandler = new DownloadHandlerBuffer();

@@ -72,7 +72,20 @@ namespace Game_Table.Bots
                 // Without a TurnController the bot never subscribes and never takes a turn.
                 return;
             }
+            TurnController.Instance.OnTurnChanged -= OnTurnChanged;
             TurnController.Instance.OnTurnChanged += OnTurnChanged;
+        }
+
+        /// <summary>
+        /// Start subscribes the first time; a bot enabled again after OnDisable subscribes here.
+        /// </summary>
+        void OnEnable()
+        {
+            if (TurnController.Instance != null)
+            {
+                TurnController.Instance.OnTurnChanged -= OnTurnChanged;
+                TurnController.Instance.OnTurnChanged += OnTurnChanged;
+            }
         }
 
         void OnDisable()
@@ -99,18 +112,18 @@ namespace Game_Table.Bots
         /// </summary>
         private async void TakeTurn()
         {
+            // Guards against a second turn event arriving while an awaited draw is still running.
+            // It returns before the try, so the finally below leaves that draw's flag alone.
+            if (_isTakingCard)
+            {
+                return;
+            }
+
             try
             {
                 if (BotPlace != null)
                 {
                     TurnController.Instance.NextTurn();
-                    return;
-                }
-                
-                // Guards against a second turn event arriving while an awaited draw is still
-                // running.
-                if (_isTakingCard)
-                {
                     return;
                 }
 

@@ -72,8 +72,11 @@ namespace Game_Table.Cards
 
         private void OnMouseUp()
         {
-            // OnMouseUp assumes OnMouseDown filled _cards; a drop over several cards raises
+            // Only a press that OnMouseDown turned into a drag filled _cards; a press taken by a
+            // discard pick, or with no deck, has nothing to drop. A drop over several cards raises
             // OnCardMoved once per card.
+            if (_cards == null) return;
+
             foreach (var obj in _cards)
             {
                 if (!obj || obj == gameObject) continue;
@@ -95,6 +98,7 @@ namespace Game_Table.Cards
             // position.
             _moveCoroutine = StartCoroutine(MoveBack(0.2f));
             transform.localScale /= 1.1f;
+            _cards = null;
         }
 
         /// <summary>

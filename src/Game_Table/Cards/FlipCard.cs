@@ -131,13 +131,24 @@ namespace Game_Table.Cards
             var backImageCard = cardObject.CardData.BackImage;
             
             if (_cardFlip != null)
+            {
                 StopCoroutine(_cardFlip);
+                // A flip stopped before its edge-on swap still shows its starting side, so it
+                // counts as turned and the next flip turns it back.
+                if (_isFlipping && transform.parent.rotation.eulerAngles.y < 90f)
+                    _isFront = !_isFront;
+            }
             // The flip passes isShowInfo so that a zoom flip leaves EventDate visibility
             // unchanged.
             _cardFlip = StartCoroutine(FlipCoroutine(transform.parent, imageCard, frontImageCard, backImageCard, true));
             
+            // A run stopped midway never reached its toggle of _isZoomed, so it is toggled here and
+            // the next run goes back the other way.
             if (_moveScale != null)
+            {
                 StopCoroutine(_moveScale);
+                _isZoomed = !_isZoomed;
+            }
             _moveScale = StartCoroutine(MoveScale());
             // While zooming in (_flag false) every other card's collider is disabled so only this
             // card's magnifier stays clickable; the next click (_flag true) enables them all
@@ -170,13 +181,17 @@ namespace Game_Table.Cards
         private IEnumerator MoveScale()
         {
             var cardObject = _cardMovement ? _cardMovement.gameObject : null;
-            // The original layout is saved only on zoom-in, so zoom-out returns to where the card
-            // stood before the first click.
+            // The original layout is saved only on a zoom-in from rest, so zoom-out returns to
+            // where the card stood before the first click. _moveScale still names a stopped run
+            // here, whose layout is midway.
             if (!_isZoomed)
             {
-                _originalScale = _rect.localScale;
-                _originalPos = _rect.anchoredPosition;
-                _originalSiblingIndex = _rect.GetSiblingIndex();
+                if (_moveScale == null)
+                {
+                    _originalScale = _rect.localScale;
+                    _originalPos = _rect.anchoredPosition;
+                    _originalSiblingIndex = _rect.GetSiblingIndex();
+                }
 
                 _rect.SetAsLastSibling();
                 EnsureFocusCanvas();
@@ -244,6 +259,7 @@ namespace Game_Table.Cards
             }
 
             _isZoomed = !_isZoomed;
+            _moveScale = null;
             // _flag was already flipped by ShowCardInfo, so here true means this run was a
             // zoom-in.
             if (_flag)

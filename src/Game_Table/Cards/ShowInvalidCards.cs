@@ -22,6 +22,8 @@ namespace Game_Table.Cards
         public Animator Animator { get; set; }
 
         private Coroutine _blinkCoroutine;
+        private Image _firstImage, _secondImage;
+        private Color _firstOriginal, _secondOriginal;
 
         /// <summary>
         /// The animation runs only when both cards are present; a single incorrect card is ignored.
@@ -33,11 +35,11 @@ namespace Game_Table.Cards
                 return;
             }
 
-            // Restarting stops the previous blink, which leaves its colors wherever that blink had
-            // reached.
+            // Restarting stops the previous blink and gives its cards back their original colors.
             if (_blinkCoroutine != null)
             {
                 StopCoroutine(_blinkCoroutine);
+                RestoreColors();
             }
 
             _blinkCoroutine = StartCoroutine(BlinkIncorrectCards(firstIncorrectCard, secondIncorrectCard));
@@ -55,6 +57,7 @@ namespace Game_Table.Cards
             if (_blinkCoroutine != null)
             {
                 StopCoroutine(_blinkCoroutine);
+                RestoreColors();
                 _blinkCoroutine = null;
             }
         }
@@ -69,18 +72,18 @@ namespace Game_Table.Cards
                 yield break;
             }
 
-            // The colors are captured at the start; if a blink was interrupted, these can already
-            // be tinted.
-            var firstOriginal = firstImage.color;
-            var secondOriginal = secondImage.color;
+            // The colors are captured at the start, and kept so that a stopped blink can restore
+            // them.
+            var firstOriginal = _firstOriginal = firstImage.color;
+            var secondOriginal = _secondOriginal = secondImage.color;
+            (_firstImage, _secondImage) = (firstImage, secondImage);
 
             for (var i = 0; i < BlinkCount; i++)
             {
-                yield return FadeGraphicColors(firstImage, firstOriginal, secondImage, secondOriginal, IncorrectColor, FadeDuration);
+                yield return FadeGraphicColors(firstImage, firstOriginal, IncorrectColor, secondImage, secondOriginal, IncorrectColor, FadeDuration);
                 yield return new WaitForSeconds(HoldDuration);
-                // The second image also fades back to firstOriginal during the loop, and only
-                // SetColor afterwards restores its own original color.
-                yield return FadeGraphicColors(firstImage, IncorrectColor, secondImage, IncorrectColor, firstOriginal, FadeDuration);
+                // Each image fades back to its own original color.
+                yield return FadeGraphicColors(firstImage, IncorrectColor, firstOriginal, secondImage, IncorrectColor, secondOriginal, FadeDuration);
                 yield return new WaitForSeconds(HoldDuration);
             }
 
@@ -89,7 +92,7 @@ namespace Game_Table.Cards
             _blinkCoroutine = null;
         }
 
-        private static IEnumerator FadeGraphicColors(Graphic firstGraphic, Color firstFrom, Graphic secondGraphic, Color secondFrom, Color to, float duration)
+        private static IEnumerator FadeGraphicColors(Graphic firstGraphic, Color firstFrom, Color firstTo, Graphic secondGraphic, Color secondFrom, Color secondTo, float duration)
         {
             if (!firstGraphic || !secondGraphic)
             {
@@ -101,14 +104,14 @@ namespace Game_Table.Cards
             while (elapsed < duration)
             {
                 var t = elapsed / duration;
-                firstGraphic.color = Color.Lerp(firstFrom, to, t);
-                secondGraphic.color = Color.Lerp(secondFrom, to, t);
+                firstGraphic.color = Color.Lerp(firstFrom, firstTo, t);
+                secondGraphic.color = Color.Lerp(secondFrom, secondTo, t);
                 elapsed += Time.deltaTime;
                 yield return null;
             }
 
-            firstGraphic.color = to;
-            secondGraphic.color = to;
+            firstGraphic.color = firstTo;
+            secondGraphic.color = secondTo;
         }
 
         /// <summary>
@@ -135,6 +138,12 @@ namespace Game_Table.Cards
             }
 
             return cardObject.GetComponentInChildren<Image>(true);
+        }
+
+        private void RestoreColors()
+        {
+            SetColor(_firstImage, _firstOriginal);
+            SetColor(_secondImage, _secondOriginal);
         }
 
         private static void SetColor(Graphic graphic, Color color)

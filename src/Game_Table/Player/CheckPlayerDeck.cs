@@ -21,6 +21,8 @@ namespace Game_Table.Player
         [SerializeField] GameObject discarded;
 
         private bool _isIncorrectChronology;
+        // True from a check's start until its turn is resolved; Update hides both buttons meanwhile.
+        private bool _isChecking;
         private Coroutine _moveCoroutine;
         private BoxCollider2D[] _playerCards;
         public GameObject FirstIncorrectCard { get; private set; }
@@ -62,6 +64,7 @@ namespace Game_Table.Player
                 if (!IsPlayerTurn())
                     return;
 
+                _isChecking = true;
                 if (!IsNetworkGame)
                     TurnController.Instance?.StopCurrentTurnTimer();
 
@@ -142,6 +145,8 @@ namespace Game_Table.Player
                         {
                             TurnController.Instance.NextTurn();
                         }
+
+                        _isChecking = false;
                     }
                     else
                     {
@@ -156,6 +161,8 @@ namespace Game_Table.Player
                         {
                             OnPlayerWon?.Invoke(0, true);
                         }
+
+                        _isChecking = false;
                     }
                 }
                 else
@@ -172,6 +179,7 @@ namespace Game_Table.Player
                         var networkPlayerState = FindLocalNetworkPlayerState();
                         if (networkPlayerState != null)
                             networkPlayerState.RequestFailedDeckCheckServerRpc();
+                        _isChecking = false;
                     }
                     else
                     {
@@ -184,6 +192,7 @@ namespace Game_Table.Player
             }
             catch (Exception e)
             {
+                _isChecking = false;
                 Debug.LogError(e);
             }
         }
@@ -232,6 +241,7 @@ namespace Game_Table.Player
             playerDeck.GetComponent<ShtukovinsPlayerDeck>()?.DiscardForFailedCheck();
             deckState.IsDeckAlive = false;
             OnDeckDestroyed?.Invoke();
+            _isChecking = false;
             playerDeck.CardTakenTrigger();
         }
 
@@ -240,10 +250,10 @@ namespace Game_Table.Player
             var isPlayerTurn = IsPlayerTurn();
             // Checking needs at least three cards and is hidden when the count equals
             // PlayerDeck.CanAdd, where the ready button takes over; a forced card take also hides
-            // it.
-            checkDeckButton.SetActive(isPlayerTurn && !ShtukovinaEffects.ForcePlayerTakeCard && playerDeck.CheckNonNull >= 3
+            // it. Both stay hidden while a check runs.
+            checkDeckButton.SetActive(isPlayerTurn && !_isChecking && !ShtukovinaEffects.ForcePlayerTakeCard && playerDeck.CheckNonNull >= 3
                                                     && playerDeck.CheckNonNull != PlayerDeck.CanAdd);
-            deckReadyButton.SetActive(isPlayerTurn &&
+            deckReadyButton.SetActive(isPlayerTurn && !_isChecking &&
                                       playerDeck.CheckNonNull >= PlayerDeck.CanAdd);
         }
         
@@ -259,6 +269,7 @@ namespace Game_Table.Player
                 StopCoroutine(_moveCoroutine);
 
             _isIncorrectChronology = false;
+            _isChecking = false;
             FirstIncorrectCard = null;
             SecondIncorrectCard = null;
 

@@ -534,8 +534,9 @@ namespace Game_Table.Player
             {
                 var addedCard = incomingCards[^1];
                 PlayerCurrentDeck[currentCards.Count] = addedCard;
-                CheckNonNull = incomingCards.Count;
+                // Counted after ReceivedCard, which marks the pile alive when the hand was empty.
                 ReceivedCard(addedCard);
+                CheckNonNull = incomingCards.Count;
                 ShtukovinaEffects.ClearPlayerTakeCardRequirement();
                 RefreshSpawnedCards();
                 _resistorPlacementController?.TrimToCardCount(CheckNonNull);

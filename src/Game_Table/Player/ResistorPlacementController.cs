@@ -203,13 +203,14 @@ namespace Game_Table.Player
                 }
             }
 
-            // Placement state is cleared before the callback runs, so the callback can start a new
-            // placement without it being wiped. The callback is cleared afterwards.
+            // Placement state and the callback are cleared before the callback runs, so the
+            // callback can start a new placement without it being wiped.
             _isPlacementMode = false;
             _previewGapIndex = -1;
             RefreshSpaces();
-            _onGapCommitted?.Invoke(confirmedGapIndex);
+            var onGapCommitted = _onGapCommitted;
             _onGapCommitted = null;
+            onGapCommitted?.Invoke(confirmedGapIndex);
         }
 
         public void HandlePlacedClick(ResistorSpaceView placedResistor)

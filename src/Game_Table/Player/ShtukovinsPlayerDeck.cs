@@ -330,7 +330,6 @@ namespace Game_Table.Player
             if (ShouldMoveToInUse(shtukovina))
             {
                 _activeShtukovins.Add(shtukovina);
-                _usedShtukovins[index] = true;
             }
 
             // Both syncs run after the active list has changed, so the server receives the new CPU
@@ -338,15 +337,14 @@ namespace Game_Table.Player
             SyncCpuCountWithServer();
             SyncPersistentShtukovinsWithServer();
 
-            // A CPU card stays in _playerSHDeck as the record of its slot. Other cards are
-            // released.
-            if (shtukovina is not CPU)
+            // A CPU card stays in _playerSHDeck as the record of its slot, marked used. Other cards
+            // released their slot when drawn, so a card drawn since keeps it.
+            if (shtukovina is CPU)
             {
-                _playerSHDeck[index] = null;
+                _spawnedShtukovins[index] = null;
+                _usedShtukovins[index] = true;
             }
 
-            _spawnedShtukovins[index] = null;
-            _usedShtukovins[index] = false;
             Destroy(cardView.gameObject);
 
             if (shtukovina is Transistor)

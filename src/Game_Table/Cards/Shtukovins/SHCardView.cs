@@ -226,7 +226,9 @@ namespace Game_Table.Cards.Shtukovins
                 _hoverCoroutine = null;
             }
 
-            if (!_interactionEnabled)
+            // A card focused or in a use animation sits under the root canvas, where the layout
+            // position means nothing; it keeps its place and sorting.
+            if (!_interactionEnabled && !_isFocusedForUse && !_isAnimatingUse)
             {
                 _canvas.sortingOrder = DefaultSortingOrder;
                 _rectTransform.anchoredPosition = _baseAnchoredPosition;
