@@ -145,8 +145,6 @@ namespace Game_Table.Player
                         {
                             TurnController.Instance.NextTurn();
                         }
-
-                        _isChecking = false;
                     }
                     else
                     {
@@ -161,9 +159,9 @@ namespace Game_Table.Player
                         {
                             OnPlayerWon?.Invoke(0, true);
                         }
-
-                        _isChecking = false;
                     }
+
+                    _isChecking = false;
                 }
                 else
                 {
