@@ -24,8 +24,8 @@ namespace Anim.Sidebar
             var avatarBool = avatarAnimator.GetBool(avatarIsActive);
             avatarAnimator.SetBool(avatarIsActive, !avatarBool);
 
-            var sidebarBoll = sidebarAnimator.GetBool(sidebarIsActive);
-            sidebarAnimator.SetBool(sidebarIsActive, !sidebarBoll);
+            var sidebarBool = sidebarAnimator.GetBool(sidebarIsActive);
+            sidebarAnimator.SetBool(sidebarIsActive, !sidebarBool);
         }
     }
 }

@@ -123,11 +123,11 @@ namespace DB.SendGameData
             var users = GameModeConfig.Mode == GameMode.Bots
                 ? BuildBotUsers()
                 : BuildMultiplayerUsers();
-            var num = GameModeConfig.Mode == GameMode.Bots ? 3 : 2;
+            var gameModeId = GameModeConfig.Mode == GameMode.Bots ? 3 : 2;
 
             var game = new
             {
-                mode = num,
+                mode = gameModeId,
                 game_time = _gameTime,
                 users
             };

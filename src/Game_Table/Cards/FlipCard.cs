@@ -37,7 +37,7 @@ namespace Game_Table.Cards
         private Vector2 _originalPos;
         private bool _isZoomed; 
         private int _originalSiblingIndex;
-        private bool _flag;
+        private bool _isShowingInfo;
         private CardMovement _cardMovement;
         private RectTransform _rect; 
         private Canvas _rootCanvas;
@@ -150,14 +150,14 @@ namespace Game_Table.Cards
                 _isZoomed = !_isZoomed;
             }
             _moveScale = StartCoroutine(MoveScale());
-            // While zooming in (_flag false) every other card's collider is disabled so only this
-            // card's magnifier stays clickable; the next click (_flag true) enables them all
-            // again.
+            // While zooming in (_isShowingInfo false) every other card's collider is disabled so
+            // only this card's magnifier stays clickable; the next click (_isShowingInfo true)
+            // enables them all again.
             foreach (var playerCard in PlayerDeck.GetSpawnedCards().Where(playerCard => playerCard))
             {
                 var collider = playerCard.GetComponent<BoxCollider2D>();
                 if (collider)
-                    collider.enabled = _flag;
+                    collider.enabled = _isShowingInfo;
 
                 var magnifier = playerCard.GetComponentInChildren<FlipCard>(true);
                 if (!magnifier)
@@ -165,17 +165,17 @@ namespace Game_Table.Cards
 
                 var magnifierCollider = magnifier.GetComponent<BoxCollider2D>();
                 if (magnifierCollider)
-                    magnifierCollider.enabled = _flag || magnifierCollider == _currentMagnifierCollider;
+                    magnifierCollider.enabled = _isShowingInfo || magnifierCollider == _currentMagnifierCollider;
             }
             
             // The deck is shown again when zooming out; MoveScale hides it only at the end of a
             // zoom-in.
-            if (_flag)
+            if (_isShowingInfo)
                 Deck.gameObject.SetActive(true);
 
-            // _flag alternates on every click and stays in step with _isZoomed only if each
-            // MoveScale run reaches its end.
-            _flag = !_flag;
+            // _isShowingInfo alternates on every click, in step with _isZoomed, which a stopped
+            // MoveScale run toggles above.
+            _isShowingInfo = !_isShowingInfo;
         }
 
         private IEnumerator MoveScale()
@@ -260,9 +260,9 @@ namespace Game_Table.Cards
 
             _isZoomed = !_isZoomed;
             _moveScale = null;
-            // _flag was already flipped by ShowCardInfo, so here true means this run was a
-            // zoom-in.
-            if (_flag)
+            // _isShowingInfo was already flipped by ShowCardInfo, so here true means this run was
+            // a zoom-in.
+            if (_isShowingInfo)
                 Deck.gameObject.SetActive(false);
         }
 
