@@ -54,7 +54,7 @@ namespace DB.Login
             
             if (request.result == UnityWebRequest.Result.Success)
             {
-                User = JsonConvert.DeserializeObject<LoginResponse>(request.downloadHandler.text)!.User;
+                User = JsonConvert.DeserializeObject<LoginResponse>(request.downloadHandler.text).User;
                 CheckLogin.IsLoggedIn = true;
                 if (User != null)
                 {

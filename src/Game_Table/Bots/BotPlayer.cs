@@ -239,8 +239,8 @@ namespace Game_Table.Bots
         private async Task TakeOneCard()
         {
             // 1. Берём карту из колоды
-            var card = Game_Table.Deck.Deck.DeckList[0];
-            Game_Table.Deck.Deck.DeckList.RemoveAt(0);
+            var card = Deck.Deck.DeckList[0];
+            Deck.Deck.DeckList.RemoveAt(0);
 
             // This delay happens after the card leaves the deck but before it joins the hand, so
             // for 300 ms the card is in neither list.
@@ -249,7 +249,7 @@ namespace Game_Table.Bots
             // 2. Обновляем первую карту колоды в центре
             if (deck.firstCard != null)
             {
-                deck.firstCard.sprite = Game_Table.Deck.Deck.DeckList.Count > 0 ? Game_Table.Deck.Deck.DeckList[0].FrontImage : null;
+                deck.firstCard.sprite = Deck.Deck.DeckList.Count > 0 ? Deck.Deck.DeckList[0].FrontImage : null;
             }
 
             GameObject spawnedCard = null;
@@ -311,7 +311,7 @@ namespace Game_Table.Bots
             for (int i = 0; i < count; i++)
             {
                 int lastIndex = Hand.Count - 1;
-                Game_Table.Controllers.DiscardedController.DiscardedCards.Add(Hand[lastIndex]);
+                DiscardedController.DiscardedCards.Add(Hand[lastIndex]);
                 Hand.RemoveAt(lastIndex);
             }
 
@@ -329,7 +329,7 @@ namespace Game_Table.Bots
                 return false;
             }
 
-            Game_Table.Controllers.DiscardedController.DiscardedCards.Add(Hand[index]);
+            DiscardedController.DiscardedCards.Add(Hand[index]);
             Hand.RemoveAt(index);
             UpdateCardVisuals();
             return true;
@@ -423,7 +423,7 @@ namespace Game_Table.Bots
         {
             foreach (Card card in Hand.Where(card => card != null))
             {
-                Game_Table.Controllers.DiscardedController.DiscardedCards.Add(card);
+                DiscardedController.DiscardedCards.Add(card);
             }
             Hand.Clear();
             UpdateCardVisuals();
@@ -484,7 +484,7 @@ namespace Game_Table.Bots
             SpriteRenderer sourceRenderer = index < _cards.Length ? _cards[index] : null;
             GameObject animationClone = CreateDiscardClone(sourceRenderer);
 
-            Game_Table.Controllers.DiscardedController.DiscardedCards.Add(Hand[index]);
+            DiscardedController.DiscardedCards.Add(Hand[index]);
             Hand.RemoveAt(index);
             UpdateCardVisuals();
 

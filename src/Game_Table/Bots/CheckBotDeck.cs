@@ -23,7 +23,7 @@ namespace Game_Table.Bots
         public static System.Func<int, bool, Task> OnEnemyWon;
 
         // Проверяет, что карты в руке идут по возрастанию даты получения
-        private async Task CheckDeck(int currentTurn, List<Cards.Card> hand, SpriteRenderer[] cards)
+        private async Task CheckDeck(int currentTurn, List<Card> hand, SpriteRenderer[] cards)
         {
             _isIncorrectChronology = false;
 
@@ -64,7 +64,7 @@ namespace Game_Table.Bots
         }
 
         // Плавно перемещает бота к позиции сброса и очищает карты
-        IEnumerator MoveToDiscarded(float duration, int currentTurn, List<Cards.Card> hand, SpriteRenderer[] cards)
+        IEnumerator MoveToDiscarded(float duration, int currentTurn, List<Card> hand, SpriteRenderer[] cards)
         {
             Vector3 startPosition = botPlayers[currentTurn].transform.position;
             Vector3 targetPosition = discarded.transform.position;

@@ -12,7 +12,7 @@ namespace Game_Table.Cards
         public readonly int Id;
         public readonly Sprite FrontImage;
         public readonly Sprite BackImage;
-        private readonly Deck.HistoricalEvent _eventData;
+        private readonly HistoricalEvent _eventData;
 
         public DateTime Date => _eventData.Date;
 

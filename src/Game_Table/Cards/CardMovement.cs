@@ -48,11 +48,6 @@ namespace Game_Table.Cards
             _cards = new GameObject[cards.Count];
             for (var i = 0; i < cards.Count; i++)
             {
-                if (_cards[i] == cards[i])
-                {
-                    continue;
-                }
-
                 _cards[i] = cards[i];
             }
 

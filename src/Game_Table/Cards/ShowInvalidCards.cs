@@ -2,7 +2,6 @@ using System.Collections;
 using Game_Table.Player;
 using UnityEngine;
 using UnityEngine.UI;
-using Image = UnityEngine.UI.Image;
 
 namespace Game_Table.Cards 
 {

@@ -527,7 +527,7 @@ namespace Game_Table.Player
             // Nulls are dropped and the list is capped at the slot count, so a longer server list
             // cannot overflow the array.
             var incomingCards = (cards ?? System.Array.Empty<Card>()).Where(card => card != null)
-                .Take(PlayerCurrentDeck.Length).ToList() ?? new List<Card>();
+                .Take(PlayerCurrentDeck.Length).ToList();
             var currentCards = PlayerCurrentDeck.Where(card => card != null).ToList();
 
             if (IsSimpleAppend(currentCards, incomingCards))
@@ -578,7 +578,7 @@ namespace Game_Table.Player
             CheckNonNull = 0;
 
             var incomingCards = (cards ?? System.Array.Empty<Card>()).Where(card => card != null)
-                .Take(PlayerCurrentDeck.Length).ToList() ?? new List<Card>();
+                .Take(PlayerCurrentDeck.Length).ToList();
 
             for (var i = 0; i < incomingCards.Count; i++)
             {

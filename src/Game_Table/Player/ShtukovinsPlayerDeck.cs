@@ -379,7 +379,7 @@ namespace Game_Table.Player
                 return;
             }
 
-            if (_playerSHDeck[spawnedIndex] is Resistor == false)
+            if (_playerSHDeck[spawnedIndex] is not Resistor)
             {
                 return;
             }
