@@ -86,8 +86,7 @@ namespace Game_Table.Cards
                 yield return new WaitForSeconds(HoldDuration);
             }
 
-            SetColor(firstImage, firstOriginal);
-            SetColor(secondImage, secondOriginal);
+            RestoreColors();
             _blinkCoroutine = null;
         }
 
